@@ -86,7 +86,7 @@ namespace Syrilia.PelteVio
 
         public enum JudgeType       //判定
         {
-            Bad, Ok, Good, Great, Perfect,
+            Miss, Bad, Ok, Good, Great, Perfect,
         }
 
         public enum PhraseType       //フレーズの種類(やくしゃく)
