@@ -31,6 +31,8 @@ namespace UnityEngine
             => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)(Object)Engine.Clone((GameObject)(Object)original, parent);
+
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Active().OfType<T>().ToArray();
     }
 
     public class GameObject : Object
@@ -57,9 +59,11 @@ namespace UnityEngine
             Engine.AwakeTree(this);
         }
 
-        public T AddComponent<T>() where T : Component
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
         {
-            var c = (T)Activator.CreateInstance(typeof(T), true);
+            var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             Engine.AwakeTree(this);
             return c;
@@ -267,7 +271,7 @@ namespace UnityEngine
 
         static bool Alive(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
 
-        static IEnumerable<Component> Active()
+        internal static IEnumerable<Component> Active()
         {
             var list = new List<Component>();
             void Collect(GameObject go)
