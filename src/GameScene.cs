@@ -384,9 +384,6 @@ namespace Syrilia.PelteVio
                     if (timeLeft <= 0)
                     {
                         timeLeft = 0;
-                        SetGamePhase(GamePhase.GameFinished);
-                        // SetGamePhase has already changed currentPhase to GameFinished, so this
-                        // branch is never reached.
                         if (currentPhase== GamePhase.PhraseSelect)
                         {
                             for (int i = 0; i < currentPhraseButtons.Count; i++)
@@ -394,6 +391,7 @@ namespace Syrilia.PelteVio
                                 currentPhraseButtons[i].Hide();
                             }
                         }
+                        SetGamePhase(GamePhase.GameFinished);
                     }
                     UpdateTime();
                     break;
@@ -882,14 +880,12 @@ namespace Syrilia.PelteVio
                     createTerm = true;
                     resetCombo = true;
 
-                    // The best phrase is judged on the pool plus newScore. The pool has already
-                    // had newScore added at this point, so the set's score counts twice in this
-                    // comparison and in the stored best.
-                    if (ScorePool + (int)Mathf.Ceil(newScore) > ResultBestPhrase.score)
+                    // The best phrase is judged on the pool, which already holds newScore.
+                    if (ScorePool > ResultBestPhrase.score)
                     {
                         SingleResultBestPhrase best = new SingleResultBestPhrase();
                         best.phrase = _checked.successPhrases;
-                        best.score = ScorePool + (int)Mathf.Ceil(newScore);
+                        best.score = ScorePool;
                         best.yakuId = _checked.yakuId;
                         string hl = _checked.successPhrasesFull;
                         foreach (var singleString in DataManager.instance.GetPhraseString(GameManager.instance.StageName, _checked.yakuId))
