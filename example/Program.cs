@@ -106,6 +106,18 @@ namespace Example
             }
         }
 
+        /// <summary>The phrase buttons on screen, leaving out those that are hiding.</summary>
+        public static IEnumerable<PhraseButton> Buttons(GameScene scene)
+            => UnityEngine.Object.FindObjectsOfType<PhraseButton>().Where(b => b.transform.parent == scene.ButtonArea.transform
+                && b.ButtonAnimator.CurrentState != "Hide" && b.ButtonAnimator.CurrentState != "Selected");
+
+        /// <summary>The pad button of the slot a phrase button stands in.</summary>
+        public static string Slot(PhraseButton b)
+        {
+            var anchor = b.GetComponent<RectTransform>().anchorMin;
+            return anchor.y == 1 ? (anchor.x == 0 ? "X" : "Y") : (anchor.x == 0 ? "A" : "B");
+        }
+
         static string Line(string text) => text.Replace("\n", "\\n");
 
         public string Show()
@@ -120,12 +132,9 @@ namespace Example
                 string pool = h.Anim_ScorePool.CurrentState == "Hide" ? "-" : h.Text_ScorePool.text;
                 s.AppendLine($"score {h.Text_Score.text}  combo {combo}  pool {pool}  time {h.Image_Life.fillAmount * 100:0}%");
                 s.AppendLine("theme: " + scene.ThemeText.text);
-                foreach (var b in UnityEngine.Object.FindObjectsOfType<PhraseButton>().Where(b => b.transform.parent == scene.ButtonArea.transform
-                    && b.ButtonAnimator.CurrentState != "Hide" && b.ButtonAnimator.CurrentState != "Selected"))
+                foreach (var b in Buttons(scene))
                 {
-                    var anchor = b.GetComponent<RectTransform>().anchorMin;
-                    string slot = anchor.y == 1 ? (anchor.x == 0 ? "X" : "Y") : (anchor.x == 0 ? "A" : "B");
-                    s.AppendLine($"  {slot}: {Line(b.PhraseText.text)}  [{(b.ThemeObj.activeSelf ? b.ThemeText.text : "-")}]{(b.ButtonPink.gameObject.activeSelf ? "  pink" : "")}");
+                    s.AppendLine($"  {Slot(b)}: {Line(b.PhraseText.text)}  [{(b.ThemeObj.activeSelf ? b.ThemeText.text : "-")}]{(b.ButtonPink.gameObject.activeSelf ? "  pink" : "")}");
                 }
                 var area = scene.SaidArea;
                 s.AppendLine("said: " + string.Join(" / ", area.SaidArea.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf)

@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Linq;
+using Example;
+using Syrilia.PelteVio;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>One short test for each job the game offers.</summary>
+    public class JobTests : Play
+    {
+        [Fact]
+        public void MasterDataIsLoadedFromResourcesAndAnswered()
+        {
+            Boot();
+            var data = DataManager.instance;
+            Assert.Equal(14, data.GetPhrases("Stage1").Length);
+            Assert.Equal(new[] { "どうもー", "ふたりで", "しゃべります", "" }, data.GetIntroPhrase("Stage1", 1));
+            Assert.False(data.IsIntroPhraseExist("Stage2", 2));
+            Assert.Equal(4, data.GetPhraseCount("Stage1", 2));
+            Assert.Equal(new[] { "今日は", "いい天気", "ですね", null }, data.GetPhraseString("Stage1", 1));
+            Assert.Equal(200000, data.GetClearScore(0, 1));
+            Assert.Equal(60, Params.TimeLimit);
+        }
+
+        [Fact]
+        public void StartingAStageOpensGameSceneForIt()
+        {
+            Boot("Stage2");
+            Run(2.2f);
+            var scene = Scene;
+            Assert.Equal("GameScene", SceneManager.GetActiveScene().name);
+            Assert.True(scene.Bg_Stage2.activeSelf);
+            Assert.False(scene.Bg_Stage1.activeSelf);
+            Assert.Equal(new[] { "映画", "旅行", "仕事", "運動" }, scene.ThemeColors.Select(c => c.theme));
+            Assert.True(scene.Beat.isActiveBeat());
+            Assert.True(scene._startCutin.TitleStage2.activeSelf);
+            Assert.False(scene._startCutin.TitleStage1.activeSelf);
+            Assert.True(scene.Chara.Stage2Chara[0].activeSelf);
+            Assert.False(scene.Chara.Stage1Chara[0].activeSelf);
+            Assert.Equal("Loop", scene.ScEffect.ShuchuAnim.CurrentState);
+            string shown = Shown();
+            Assert.Contains("scratch_2", shown);
+            Assert.Contains("people-stadium-cheer2", shown);
+        }
+
+        [Fact]
+        public void IntroLinesAreQueuedThenSpokenOnePerBar()
+        {
+            Boot();
+            Run(6.2f);
+            Assert.Contains("said: どうもー / ふたりで / しゃべります / よろしく / お願いします", Shown());
+            Run(0.6f);
+            string first = Shown();
+            Assert.Contains("said: ふたりで / しゃべります / よろしく / お願いします", first);
+            Assert.Contains("balloon: どうもー", first);
+            Assert.Contains("Stage1_intro_0", first);
+            WaitForDeal();
+            string rest = Shown();
+            Assert.Contains("balloon: ふたりで\nballoon: しゃべります\nballoon: よろしく\nballoon: お願いします", rest.Replace("\r", ""));
+            Assert.Equal(0, Scene.SaidArea.GetSaidCount());
+        }
+
+        [Fact]
+        public void FourOpeningsAreDealtIntoTheSlotsThenTheSetContinues()
+        {
+            Boot();
+            WaitForDeal();
+            var scene = Scene;
+            Assert.Equal(new[] { "A", "B", "X", "Y" }, Offered().Select(Screen.Slot).OrderBy(s => s));
+            foreach (var b in Offered())
+            {
+                var phrase = PhraseOf(b);
+                Assert.False(phrase.Common);
+                Assert.Equal(1, phrase.Pos);
+                Assert.Equal(phrase.Theme, b.ThemeText.text);
+                Assert.Equal(scene.ThemeColors.First(c => c.theme == phrase.Theme).mainColor, b.ThemeObj.GetComponent<Image>().color);
+                Assert.True(Settled(b));
+                Assert.False(b.ButtonPink.gameObject.activeSelf);
+            }
+            var opening = Pick(b => DataManager.instance.GetPhraseCount("Stage1", PhraseOf(b).Id) == 2);
+            WaitForDeal();
+            Assert.Contains(Offered(), b => PhraseOf(b).Common || PhraseOf(b).Id == opening.Id);
+            foreach (var b in Offered())
+            {
+                Assert.Equal(PhraseOf(b).Id == opening.Id && !PhraseOf(b).Common, b.ButtonPink.gameObject.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void APadButtonPicksItsPhraseAndAFreshFourIsDealt()
+        {
+            Boot();
+            WaitForDeal();
+            var chosen = Offered().First(b => Screen.Slot(b) == "Y");
+            var others = Offered().Where(b => b != chosen).ToList();
+            var phrase = PhraseOf(chosen);
+            Screen.Play("Y");
+            Assert.All(others, b => Assert.Equal("Hide", b.ButtonAnimator.CurrentState));
+            Assert.Equal("Selected", chosen.ButtonAnimator.CurrentState);
+            Assert.Equal(phrase.Theme, Scene.ThemeText.text);
+            Assert.Equal(phrase.Theme, Scene.ThemeText2.text);
+            var tag = Scene.SaidArea.SaidArea.transform.Cast<Transform>().Single().GetComponent<SaidPhrase>();
+            Assert.Equal(Scene.ThemeColors.First(c => c.theme == phrase.Theme).mainColor, tag.GetComponent<Image>().color);
+            Assert.Equal(phrase.Phrase, tag.Text_Message.text);
+            Run(1);
+            Assert.Equal(4, Offered().Count);
+            Assert.DoesNotContain(chosen, Offered());
+        }
+    }
+}
