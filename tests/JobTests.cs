@@ -111,5 +111,96 @@ namespace Game.Tests
             Assert.Equal(4, Offered().Count);
             Assert.DoesNotContain(chosen, Offered());
         }
+
+        [Fact]
+        public void TheOldestPickIsSpokenOnTheBarAndAFinishedSetScores()
+        {
+            Boot();
+            var opening = PickGood();
+            WaitForDeal();
+            Assert.Equal(1, Field<int>(Scene, "Combo"));
+            Assert.Equal(Params.SpeakScoreYaku, Field<int>(Scene, "ScorePool"));
+            Assert.Contains("balloon: " + opening.Phrase, Shown());
+            string shown = PlayUntil(s => s.Contains("judge:"));
+            var positions = Picks.Where(p => !p.Common && p.Id == opening.Id).Select(p => p.Pos).ToList();
+            bool inOrder = positions.SequenceEqual(positions.OrderBy(p => p));
+            Assert.Contains(inOrder ? "judge: Perfect" : "judge: Great", shown);
+            int size = DataManager.instance.GetPhraseCount("Stage1", opening.Id);
+            Assert.Contains($"recover: +{(size == 2 ? Params.Recover2 : size == 3 ? Params.Recover3 : Params.Recover4)}秒", shown);
+            Run(2);
+            shown = Shown();
+            for (int pos = 1; pos <= size; pos++)
+            {
+                Assert.Contains($"Stage1_yaku_{opening.Id}_{pos}", shown);
+            }
+            Assert.True(Field<int>(Scene, "Score") > 0);
+            Assert.Equal(Field<int>(Scene, "Score").ToString("000000"), Scene.SceneHeader.Text_Score.text);
+        }
+
+        [Fact]
+        public void TheDrumLoopAndTheBeatsFollowTheBars()
+        {
+            Boot();
+            Screen.Frame();
+            var background = Scene.Bg_Stage1.GetComponent<Animator>();
+            int start;
+            do
+            {
+                Engine.StartedClips.Clear();
+                start = background.PlayCount;
+                Screen.Frame();
+            } while (!Engine.StartedClips.Contains("note_bassdrum"));
+            var notes = new List<string>();
+            while (background.PlayCount - start <= 16)
+            {
+                notes.AddRange(Engine.StartedClips);
+                Engine.StartedClips.Clear();
+                Screen.Frame();
+            }
+            Assert.Equal(20, notes.Count(n => n == "note_bassdrum"));
+            Assert.Equal(13, notes.Count(n => n == "note_snare"));
+            Assert.DoesNotContain("note_clap", notes);
+            Assert.Equal("Idle", Scene.Chara.CharaAnimator.CurrentState);
+            Assert.Equal("Beat", background.CurrentState);
+        }
+
+        [Fact]
+        public void TheHeaderCountsTheScoreUpAndHidesComboAndPool()
+        {
+            Boot();
+            PlayUntil(s => s.Contains("judge:"));
+            var header = Scene.SceneHeader;
+            Assert.Equal("Hide", header.Anim_Combo.CurrentState);
+            var seen = new List<string>();
+            for (int i = 0; i < 100; i++)
+            {
+                Screen.Frame();
+                seen.Add(header.Text_Score.text);
+            }
+            Assert.All(seen, s => Assert.Equal(6, s.Length));
+            Assert.True(seen.Distinct().Count() > 2);
+            Assert.Equal(Field<int>(Scene, "Score").ToString("000000"), seen.Last());
+            Assert.Equal("0", header.Text_Combo.text);
+            Assert.Equal("Hide", header.Anim_ScorePool.CurrentState);
+            Assert.Equal((int)Field<float>(Scene, "timeLeft") / (float)Params.TimeLimit, header.Image_Life.fillAmount, 0.02f);
+        }
+
+        [Fact]
+        public void PassingTheClearScoresBringsInCharactersThenTheSpecialScene()
+        {
+            Boot("Stage1", m => m["CommonParams"]["ScoreYaku"] = 50000);
+            var scene = Scene;
+            PlayUntil(s => Field<int>(Scene, "_stageGrade") == 3);
+            Run(0.5f);
+            Assert.True(Field<bool>(scene.CharaNakaoka, "Active"));
+            Assert.True(Field<bool>(scene.CharaMiche, "Active"));
+            Assert.True(Field<bool>(scene.CharaAudience, "Active"));
+            string shown = PlayUntil(s => Field<int>(Scene, "_stageGrade") == 4);
+            Run(3);
+            Assert.Contains(SoundManager.instance.BGM_STAGE1, shown + Shown());
+            Assert.True(scene.BackgroundSpecial.activeSelf);
+            Assert.False(scene.Bg_Stage1.activeSelf);
+            Assert.Equal("chara_special1", scene.CharaSpecial.TargetImage.sprite.name);
+        }
     }
 }

@@ -88,7 +88,7 @@ namespace Game.Tests
             if (button == null) return null;
             var phrase = PhraseOf(button);
             int queued = Scene.SaidArea.GetSaidCount();
-            for (int i = 0; i < 50 && Scene.SaidArea.GetSaidCount() == queued; i++)
+            for (int i = 0; i < 400 && Scene.SaidArea.GetSaidCount() == queued; i++)
             {
                 Screen.Play(Screen.Slot(button));
             }
@@ -96,6 +96,19 @@ namespace Game.Tests
         }
 
         DataManager.SinglePhrase open;
+        protected readonly List<DataManager.SinglePhrase> Picks = new List<DataManager.SinglePhrase>();
+
+        /// <summary>Makes good picks, each spoken before the next, until done; returns what was shown.</summary>
+        protected string PlayUntil(Func<string, bool> done)
+        {
+            string shown = "";
+            for (int i = 0; i < 100 && !done(shown += Shown()); i++)
+            {
+                PickGood();
+                WaitForDeal();
+            }
+            return shown;
+        }
 
         /// <summary>
         /// A good pick: one that finishes the set, else the next phrase of the open set, else an
@@ -108,6 +121,7 @@ namespace Game.Tests
                 b => open == null && PhraseOf(b).Pos == 1 && !PhraseOf(b).Common,
                 b => PhraseOf(b).Common,
                 b => true);
+            Picks.Add(picked);
             if (!picked.Common)
             {
                 open = picked.Pos == DataManager.instance.GetPhraseCount(GameManager.instance.StageName, picked.Id) ? null : picked;
