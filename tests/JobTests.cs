@@ -99,7 +99,9 @@ namespace Game.Tests
             var chosen = Offered().First(b => Screen.Slot(b) == "Y");
             var others = Offered().Where(b => b != chosen).ToList();
             var phrase = PhraseOf(chosen);
+            Assert.Equal("Loop", chosen.FloatAnimCom.VerticalAnimator.CurrentState);
             Screen.Play("Y");
+            Assert.Equal("Stop", chosen.FloatAnimCom.VerticalAnimator.CurrentState);
             Assert.All(others, b => Assert.Equal("Hide", b.ButtonAnimator.CurrentState));
             Assert.Equal("Selected", chosen.ButtonAnimator.CurrentState);
             Assert.Equal(phrase.Theme, Scene.ThemeText.text);
@@ -201,6 +203,119 @@ namespace Game.Tests
             Assert.True(scene.BackgroundSpecial.activeSelf);
             Assert.False(scene.Bg_Stage1.activeSelf);
             Assert.Equal("chara_special1", scene.CharaSpecial.TargetImage.sprite.name);
+        }
+
+        [Fact]
+        public void RunningOutOfTimeEndsTheGameWithTheResults()
+        {
+            Boot("Stage1", m => m["CommonParams"]["TimeLimit"] = 20);
+            var scene = Scene;
+            var opening = PickGood();
+            PlayUntil(s => s.Contains("judge:"));
+            Run(25);
+            Assert.False(scene.Beat.isActiveBeat());
+            Assert.False(SoundManager.instance.IsBgmPlaying);
+            Assert.Empty(Offered());
+            Assert.True(scene.ResultPopup.IsAnimationEnded());
+            var result = scene.ResultPopup;
+            int score = Field<int>(scene, "Score");
+            Assert.Equal(score.ToString("000000"), result.Text_Score.text);
+            Assert.Equal(Field<int>(scene, "maxCombo").ToString(), result.Text_Combo.text);
+            Assert.True(result.Rank.Rank_C.activeSelf);
+            Assert.False(result.Rank.Rank_B.activeSelf);
+            string shown = Shown();
+            Assert.Contains(SoundManager.instance.RESULT_SHOW_RANK_C, shown);
+            Assert.Contains("<size=42>段位</size> 見習い", shown);
+            Assert.Equal(score, PlayerPrefs.GetInt("Score_Stage1", 0));
+            Assert.Equal(string.Join(" ", DataManager.instance.GetPhraseString("Stage1", opening.Id)), result.Best1_Text.text);
+            Assert.Equal(scene.ResultBestPhrase.score.ToString(), result.Best1_Score.text);
+        }
+
+        [Theory]
+        [InlineData("A", "SelectScene", "Stage1")]
+        [InlineData("Retry", "GameScene", "Stage1")]
+        [InlineData("Next", "GameScene", "Stage2")]
+        [InlineData("Escape", "TitleScene", "Stage1")]
+        public void LeavingTheStageOpensTheNextScene(string command, string sceneName, string stage)
+        {
+            Boot("Stage1", m => m["CommonParams"]["TimeLimit"] = 1);
+            WaitForDeal();
+            Run(3);
+            var played = Scene;
+            Assert.True(Screen.Play(command));
+            Assert.Equal(sceneName, SceneManager.GetActiveScene().name);
+            Assert.Equal(stage, GameManager.instance.StageName);
+            Assert.True(played == null);
+            if (sceneName == "GameScene") Assert.NotNull(Scene);
+            if (sceneName == "SelectScene")
+            {
+                Assert.Contains("tile Stage3: select_stage3 chara_Stage3", Shown());
+            }
+        }
+
+        [Fact]
+        public void SoundsArePlayedByNameOnTheirChannels()
+        {
+            Boot();
+            var sound = SoundManager.instance;
+            Assert.NotNull(sound.PlaySe("levelup"));
+            Assert.True(sound.IsSePlaying("levelup"));
+            var bgm = sound.PlayBgm(sound.BGM_STAGE2);
+            Assert.True(sound.IsBgmPlaying);
+            Assert.NotNull(sound.PlayVoice("Stage1_intro_0"));
+            Assert.True(sound.IsVoicePlaying("Stage1_intro_0"));
+            Assert.Equal(0.5f, sound.GetVoiceLength("Stage1_intro_0"), 0.001f);
+            sound.Volume.se = 0.5f;
+            sound.Volume.mute = true;
+            bgm.fadeSpeed = 2;
+            bgm.FadeOut();
+            Run(0.6f);
+            var sources = sound.GetComponents<AudioSource>();
+            Assert.All(sources, s => Assert.True(s.mute));
+            Assert.Equal(0, sources[0].volume);
+            Assert.Equal(0.5f, sources[1].volume);
+            Assert.False(sound.IsSePlaying("levelup"));
+            sound.StopBgm();
+            Assert.False(sound.IsBgmPlaying);
+            Assert.Equal(1f, sound.MasterSEVolume);
+        }
+
+        [Fact]
+        public void ControlsRunTheirTimersAnimationsAndCallbacks()
+        {
+            Boot();
+            Screen.Frame();
+            var scene = Scene;
+            bool ended = false;
+            scene.TimerObj.StartTimer(0.5f, () => ended = true);
+            Run(0.3f);
+            Assert.Equal("0", scene.TimerObj.TimerLeft.text);
+            Assert.False(ended);
+            Run(0.3f);
+            Assert.True(ended);
+            Assert.Equal("Hide", scene.TimerObj.Anim.CurrentState);
+            scene.TimerObj.SetTimer(3, 0.75f);
+            Assert.Equal("Show", scene.TimerObj.Anim.CurrentState);
+            Assert.Equal(0.75f, scene.TimerObj.Progress.fillAmount);
+
+            Run(3);
+            scene.ScEffect.PlayShuchu(1);
+            Assert.Equal("Loop", scene.ScEffect.ShuchuAnim.CurrentState);
+            Run(1.1f);
+            Assert.Equal("Default", scene.ScEffect.ShuchuAnim.CurrentState);
+
+            var retry = UnityEngine.Object.FindObjectsOfType<BaseButton>().First(b => b.name == "Retry");
+            var group = retry.gameObject.AddComponent<CanvasGroup>();
+            retry.SetInteractable(false);
+            Assert.Equal(0.5f, group.alpha);
+            Assert.Equal(Navigation.Mode.None, retry.navigation.mode);
+            int clicks = 0;
+            retry.SetClickCallback(() => clicks++);
+            retry.OnPointerDown(new PointerEventData());
+            Assert.Equal("OnFocus", retry.GetComponent<Animator>().CurrentState);
+            retry.OnPointerUp(new PointerEventData());
+            Assert.Equal(1, clicks);
+            Assert.Equal("OnFocusOut", retry.GetComponent<Animator>().CurrentState);
         }
     }
 }
