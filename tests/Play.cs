@@ -75,9 +75,10 @@ namespace Game.Tests
             for (int i = 0; i < 3000; i++)
             {
                 if (Offered().Count == 4 && Offered().All(Settled) && Scene.SaidArea.GetSaidCount() == 0) return;
+                if (Scene.ResultPopup.ResultAnim.CurrentState != null) return;
                 Screen.Frame();
             }
-            throw new TimeoutException("no deal");
+            throw new TimeoutException("no deal: " + Shown());
         }
 
         /// <summary>Picks the first offered phrase that a preference wants, trying them in order.</summary>
