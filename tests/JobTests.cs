@@ -256,8 +256,11 @@ namespace Game.Tests
         [Fact]
         public void SoundsArePlayedByNameOnTheirChannels()
         {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(PlayerPrefs.Folder, "PlayerPrefs.json"), "{\"VolumeSE\":\"0.5\"}");
             Boot();
             var sound = SoundManager.instance;
+            Assert.Equal(0.5f, sound.MasterSEVolume);
+            Assert.Equal(1f, sound.MasterBGMVolume);
             Assert.NotNull(sound.PlaySe("levelup"));
             Assert.True(sound.IsSePlaying("levelup"));
             var bgm = sound.PlayBgm(sound.BGM_STAGE2);
@@ -273,11 +276,10 @@ namespace Game.Tests
             var sources = sound.GetComponents<AudioSource>();
             Assert.All(sources, s => Assert.True(s.mute));
             Assert.Equal(0, sources[0].volume);
-            Assert.Equal(0.5f, sources[1].volume);
+            Assert.Equal(0.25f, sources[1].volume);
             Assert.False(sound.IsSePlaying("levelup"));
             sound.StopBgm();
             Assert.False(sound.IsBgmPlaying);
-            Assert.Equal(1f, sound.MasterSEVolume);
         }
 
         [Fact]

@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null ? !asset : transform.parent.gameObject.activeInHierarchy);
 
@@ -238,11 +237,6 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool down)
         {
             if (down) Input.keys.Add(key); else Input.keys.Remove(key);
-        }
-
-        public static void Run(float seconds)
-        {
-            for (int i = (int)Math.Round(seconds / Time.deltaTime); i > 0; i--) Frame();
         }
 
         public static void Frame()
