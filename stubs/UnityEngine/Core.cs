@@ -243,9 +243,9 @@ namespace UnityEngine
         {
             Time.frameCount++;
             var behaviours = Active().OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
-            foreach (var b in behaviours.Where(b => !b.started && Alive(b))) { b.started = true; Call(b, "Start"); }
-            foreach (var b in behaviours.Where(b => b.started && Alive(b)).ToList()) Call(b, "FixedUpdate");
-            foreach (var b in behaviours.Where(b => b.started && Alive(b)).ToList()) Call(b, "Update");
+            foreach (var b in behaviours) if (!b.started && Alive(b)) { b.started = true; Call(b, "Start"); }
+            foreach (var b in behaviours) if (b.started && Alive(b)) Call(b, "FixedUpdate");
+            foreach (var b in behaviours) if (b.started && Alive(b)) Call(b, "Update");
             foreach (var r in routines.ToList()) r.Resume();
             foreach (var c in Active().ToList())
             {
