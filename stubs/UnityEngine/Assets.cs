@@ -33,9 +33,9 @@ namespace UnityEngine
         static Object Load(string path, Type type)
         {
             if (Engine.assets.TryGetValue(path, out var asset)) return asset;
-            return Directory.Exists(Path.GetDirectoryName(Path.Combine(Folder, path)))
-                ? Directory.GetFiles(Path.GetDirectoryName(Path.Combine(Folder, path)), Path.GetFileName(path) + ".*")
-                    .Select(FromFile).FirstOrDefault(type.IsInstanceOfType)
+            string dir = Path.GetDirectoryName(Path.Combine(Folder, path));
+            return Directory.Exists(dir)
+                ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*").Select(FromFile).FirstOrDefault(type.IsInstanceOfType)
                 : null;
         }
 

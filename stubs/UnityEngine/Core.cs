@@ -242,12 +242,12 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.frameCount++;
-            var behaviours = Active().OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
+            var behaviours = Active().OfType<MonoBehaviour>().ToList();
             foreach (var b in behaviours) if (!b.started && Alive(b)) { b.started = true; Call(b, "Start"); }
             foreach (var b in behaviours) if (b.started && Alive(b)) Call(b, "FixedUpdate");
             foreach (var b in behaviours) if (b.started && Alive(b)) Call(b, "Update");
             foreach (var r in routines.ToList()) r.Resume();
-            foreach (var c in Active().ToList())
+            foreach (var c in Active())
             {
                 if (c is Animator a && Alive(a)) a.Advance(Time.deltaTime);
                 if (c is AudioSource s) s.Advance(Time.deltaTime);

@@ -23,7 +23,8 @@ namespace UnityEngine
 
     public class TextGenerator
     {
-        static readonly Regex Tag = new Regex(@"\G</?(size|color|b|i)(=[^>]*)?>");
+        const string RichTag = @"</?(size|color|b|i)(=[^>]*)?>";
+        static readonly Regex Tag = new Regex(@"\G" + RichTag);
 
         public int characterCountVisible { get; private set; }
 
@@ -57,7 +58,7 @@ namespace UnityEngine
             return true;
         }
 
-        internal static string Visible(string s) => Regex.Replace(s ?? "", @"</?(size|color|b|i)(=[^>]*)?>", "");
+        internal static string Visible(string s) => Regex.Replace(s ?? "", RichTag, "");
     }
 }
 
