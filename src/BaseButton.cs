@@ -28,7 +28,7 @@ namespace Syrilia.PelteVio {
 
 		public override void OnPointerUp(PointerEventData eventData) {
 			base.OnPointerUp(eventData);
-			if (_ClickedCallback != null) {
+			if (_ClickedCallback != null && interactable) {
 				_ClickedCallback();
 			}
 			_Animator?.Play("OnFocusOut", 0, 0f);

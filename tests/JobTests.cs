@@ -316,6 +316,9 @@ namespace Game.Tests
             retry.OnPointerDown(new PointerEventData());
             Assert.Equal("OnFocus", retry.GetComponent<Animator>().CurrentState);
             retry.OnPointerUp(new PointerEventData());
+            Assert.Equal(0, clicks);
+            retry.SetInteractable(true);
+            retry.OnPointerUp(new PointerEventData());
             Assert.Equal(1, clicks);
             Assert.Equal("OnFocusOut", retry.GetComponent<Animator>().CurrentState);
         }
