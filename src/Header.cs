@@ -114,8 +114,10 @@ namespace Syrilia.PelteVio {
 			if (scorePoolAnim == false) {
 				return;
 			}
-			// Closes one sixth of the gap per frame. Rising from 0 to 60 goes 10, 19, …
-			displayScorePool = (int)(Mathf.Ceil(displayScorePool + (currentScorePool - displayScorePool) / 6f));
+			// Closes one sixth of the gap per frame, rounding toward the target so it lands exactly.
+			// Rising from 0 to 60 goes 10, 19, …; falling from 60 to 0 goes 50, 41, …
+			float next = displayScorePool + (currentScorePool - displayScorePool) / 6f;
+			displayScorePool = (int)(currentScorePool > displayScorePool ? Mathf.Ceil(next) : Mathf.Floor(next));
 			if (displayScorePool == currentScorePool) {
 				scorePoolAnim = false;
 			}

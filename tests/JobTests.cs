@@ -184,6 +184,7 @@ namespace Game.Tests
             Assert.Equal(Field<int>(Scene, "Score").ToString("000000"), seen.Last());
             Assert.Equal("0", header.Text_Combo.text);
             Assert.Equal("Hide", header.Anim_ScorePool.CurrentState);
+            Assert.Equal("0", header.Text_ScorePool.text);
             Assert.Equal((int)Field<float>(Scene, "timeLeft") / (float)Params.TimeLimit, header.Image_Life.fillAmount, 0.02f);
         }
 

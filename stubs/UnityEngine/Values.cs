@@ -58,6 +58,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Ceil(float f) => MathF.Ceiling(f);
+        public static float Floor(float f) => MathF.Floor(f);
         public static float Abs(float f) => MathF.Abs(f);
     }
 
