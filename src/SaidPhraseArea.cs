@@ -224,7 +224,7 @@ namespace Syrilia.PelteVio
 
             UpdatePosition();
 
-            if (p.VoiceId != "" && GameManager.instance.PlayVoice) {
+            if (!string.IsNullOrEmpty(p.VoiceId) && GameManager.instance.PlayVoice) {
                 SoundManager.instance.PlayVoice(p.VoiceId ?? "");
             }
             return p;
