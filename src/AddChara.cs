@@ -71,9 +71,11 @@ namespace Syrilia.PelteVio {
 		}
 
 		/// <summary>
-		/// Unlike HideBottom and HideRightLong, this plays even when the character is not active.
+		/// Unlike HideBottom and HideRightLong, this plays even when the character is not active, and
+		/// it cancels a pending entrance so the character stays hidden.
 		/// </summary>
 		public void Hide() {
+			StopAllCoroutines();
 			Active = false;
 			CharaAnimator.Play("Hide", 0, 0f);
 		}

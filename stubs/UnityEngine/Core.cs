@@ -96,6 +96,8 @@ namespace UnityEngine
     {
         internal bool awoken, started;
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
+        /// <summary>Each of this behaviour's routines is dropped at its next resume.</summary>
+        public void StopAllCoroutines() { foreach (var r in Engine.routines) if (r.owner == this) r.owner = null; }
     }
 
     public class Transform : Component, IEnumerable
@@ -127,7 +129,7 @@ namespace UnityEngine
 
     public class Coroutine
     {
-        MonoBehaviour owner;
+        internal MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object wait;
         int frame;
