@@ -225,7 +225,7 @@ namespace Syrilia.PelteVio
             UpdatePosition();
 
             if (!string.IsNullOrEmpty(p.VoiceId) && GameManager.instance.PlayVoice) {
-                SoundManager.instance.PlayVoice(p.VoiceId ?? "");
+                SoundManager.instance.PlayVoice(p.VoiceId);
             }
             return p;
         }
