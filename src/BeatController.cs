@@ -14,7 +14,7 @@ namespace Syrilia.PelteVio {
 		private int currentSnare = 0;
 		private int currentBass = 0;
 		private bool _isActiveBeat = false;
-		private bool activeCrap = false;
+		private bool activeClap = false;
 		private bool hideBeatSound = false;
 
 
@@ -38,8 +38,8 @@ namespace Syrilia.PelteVio {
 			currentSnare = 0;
 		}
 
-		public void SetActiveCrap(bool _active) {
-			this.activeCrap = _active;
+		public void SetActiveClap(bool _active) {
+			this.activeClap = _active;
 		}
 
 		public void DoBeatSound(Action<int> beatCallback) {
@@ -77,7 +77,7 @@ namespace Syrilia.PelteVio {
 
 				// The elapsed time is exactly 0 only on the first frame of a bar, because the
 				// rollover below resets it to 0.
-				if (beatTime_elapsed == 0 && activeCrap) {
+				if (beatTime_elapsed == 0 && activeClap) {
 					SoundManager.instance.PlaySe(SoundManager.instance.NOTE_CLAP);
 				}
 

@@ -1438,7 +1438,7 @@ namespace Syrilia.PelteVio
             SceneHeader.SetCombo(newValue);
 
             // The applause effect is on only while the combo is 2 or more.
-            Beat.SetActiveCrap(Combo >= 2);
+            Beat.SetActiveClap(Combo >= 2);
         }
 
         /// <summary>

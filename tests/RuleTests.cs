@@ -280,7 +280,7 @@ namespace Game.Tests
             Bars(background, 4);
             Assert.DoesNotContain("note_", Shown());
             beat.HideBeatSound(false);
-            beat.SetActiveCrap(true);
+            beat.SetActiveClap(true);
             Bars(background, 4);
             Assert.Contains("note_clap x4", Shown());
         }
