@@ -1254,9 +1254,9 @@ namespace Syrilia.PelteVio
 
         /// <summary>
         /// Unlocks staging as Score passes fractions of the clear thresholds for the current lap.
-        /// Grades 0 to 3 run from minScore up to kong, 4 to 7 from kong to kong1, and 8 to 11 from
-        /// kong1 to kong2. At most one grade advances per call, so a big jump unlocks the later
-        /// steps on later calls.
+        /// Grades 0 to 3 run from minScore up to clearSpecial, 4 to 7 from clearSpecial to
+        /// clearFinal, and 8 to 11 from clearFinal to clearEnd. At most one grade advances per
+        /// call, so a big jump unlocks the later steps on later calls.
         /// </summary>
         void SetScore(int newValue)
         {
@@ -1271,36 +1271,37 @@ namespace Syrilia.PelteVio
                 minScore = DataManager.instance.GetClearScore(_repeat - 1, 2);
             }
 
-            int kong = DataManager.instance.GetClearScore(_repeat, 0);
-            int kong1 = DataManager.instance.GetClearScore(_repeat, 1);
-            int kong2 = DataManager.instance.GetClearScore(_repeat, 2);
+            int clearSpecial = DataManager.instance.GetClearScore(_repeat, 0);
+            int clearFinal = DataManager.instance.GetClearScore(_repeat, 1);
+            int clearEnd = DataManager.instance.GetClearScore(_repeat, 2);
 
             switch (_stageGrade)
             {
                 case 0:
-                    // Example: minScore 0 and kong 1000 put the steps at 200, 400, 700 and 1000.
-                    if ((kong - minScore) * (1.0 / 5.0) + minScore <= Score) // 1/5
+                    // Example: minScore 0 and clearSpecial 1000 put the steps at 200, 400, 700
+                    // and 1000.
+                    if ((clearSpecial - minScore) * (1.0 / 5.0) + minScore <= Score) // 1/5
                     {
                         _stageGrade += 1;
                         CharaNakaoka.ShowRight();
                     }
                     break;
                 case 1:
-                    if ((kong - minScore) * (2.0 / 5.0) + minScore <= Score) // 2/5
+                    if ((clearSpecial - minScore) * (2.0 / 5.0) + minScore <= Score) // 2/5
                     {
                         _stageGrade += 1;
                         CharaMiche.ShowLeft();
                     }
                     break;
                 case 2:
-                    if ((kong - minScore) * (7.0 / 10.0) + minScore <= Score) // 7/10
+                    if ((clearSpecial - minScore) * (7.0 / 10.0) + minScore <= Score) // 7/10
                     {
                         _stageGrade += 1;
                         CharaAudience.ShowBottom();
                     }
                     break;
                 case 3:
-                    if (kong <= (int)Score) // クリア
+                    if (clearSpecial <= (int)Score) // クリア
                     {
                         _stageGrade += 1;
                         SpecialScene();
@@ -1308,35 +1309,35 @@ namespace Syrilia.PelteVio
                     break;
 
                 case 4:
-                    if ((kong1 - kong) * (1.0 / 5.0) + kong <= Score) // 1/5
+                    if ((clearFinal - clearSpecial) * (1.0 / 5.0) + clearSpecial <= Score) // 1/5
                     {
                         _stageGrade += 1;
                         CharaSpecial.SetImage("Images/Chara/chara_special2");
                     }
                     break;
                 case 5:
-                    if ((kong1 - kong) * (2.0 / 5.0) + kong <= Score) // 2/5
+                    if ((clearFinal - clearSpecial) * (2.0 / 5.0) + clearSpecial <= Score) // 2/5
                     {
                         _stageGrade += 1;
                         CharaSpecial.SetImage("Images/Chara/chara_special3");
                     }
                     break;
                 case 6:
-                    if ((kong1 - kong) * (7.0 / 10.0) + kong <= Score) // 7/10
+                    if ((clearFinal - clearSpecial) * (7.0 / 10.0) + clearSpecial <= Score) // 7/10
                     {
                         _stageGrade += 1;
                         CharaAudience.ShowBottom();
                     }
                     break;
                 case 7:
-                    if (kong1 <= (int)Score) // クリア
+                    if (clearFinal <= (int)Score) // クリア
                     {
                         _stageGrade += 1;
                         FinalScene();
                     }
                     break;
                 case 8:
-                    if ((kong2 - kong1) * (1.0 / 5.0) + kong1 <= Score) // 1/5
+                    if ((clearEnd - clearFinal) * (1.0 / 5.0) + clearFinal <= Score) // 1/5
                     {
                         _stageGrade += 1;
                         BgFinalAnim.Play("BgFinal1", 0, 0);
@@ -1344,7 +1345,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 9:
-                    if ((kong2 - kong1) * (2.0 / 5.0) + kong1 <= Score) // 2/5
+                    if ((clearEnd - clearFinal) * (2.0 / 5.0) + clearFinal <= Score) // 2/5
                     {
                         _stageGrade += 1;
                         BgFinalAnim.Play("BgFinal2", 0, 0);
@@ -1352,7 +1353,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 10:
-                    if ((kong2 - kong1) * (7.0 / 10.0) + kong1 <= Score) // 7/10
+                    if ((clearEnd - clearFinal) * (7.0 / 10.0) + clearFinal <= Score) // 7/10
                     {
                         _stageGrade += 1;
                         BgFinalAnim.Play("BgFinal3", 0, 0);
@@ -1360,7 +1361,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 11:
-                    if (kong2 <= (int)Score) // クリア
+                    if (clearEnd <= (int)Score) // クリア
                     {
                         // 1週目終わり 2週目へ
                         if (GameManager.instance.StageName == "Stage1" || GameManager.instance.StageName == "Stage2")
