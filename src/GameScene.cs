@@ -1301,7 +1301,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 3:
-                    if (clearSpecial <= (int)Score) // クリア
+                    if (clearSpecial <= Score) // クリア
                     {
                         _stageGrade += 1;
                         SpecialScene();
@@ -1330,7 +1330,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 7:
-                    if (clearFinal <= (int)Score) // クリア
+                    if (clearFinal <= Score) // クリア
                     {
                         _stageGrade += 1;
                         FinalScene();
@@ -1361,7 +1361,7 @@ namespace Syrilia.PelteVio
                     }
                     break;
                 case 11:
-                    if (clearEnd <= (int)Score) // クリア
+                    if (clearEnd <= Score) // クリア
                     {
                         // 1週目終わり 2週目へ
                         if (GameManager.instance.StageName == "Stage1" || GameManager.instance.StageName == "Stage2")
@@ -1575,7 +1575,7 @@ namespace Syrilia.PelteVio
             }
             checkPhrases.Add(phrase);
 
-            checkedPhrases checked2 = (CheckPhrases(checkPhrases, true));
+            checkedPhrases checked2 = CheckPhrases(checkPhrases, true);
             return checked2.noPhraseAfterSuccess;
         }
 
