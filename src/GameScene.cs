@@ -438,7 +438,6 @@ namespace Syrilia.PelteVio
             // Even ids (left column) start 300 units further left and odd ids 300 further right,
             // then slide in to the slot position.
             Vector2 movPos = new Vector2(goalPos.x - 300 * ((id % 2 == 0) ? 1 : -1), goalPos.y);
-            Vector2 _size = _pos.GetComponent<RectTransform>().sizeDelta;
             _btn.GetComponent<RectTransform>().anchoredPosition = movPos;
             StartCoroutine(CommonUtils.DelayMethod(delay, () =>
             {
@@ -796,13 +795,6 @@ namespace Syrilia.PelteVio
                     checkPhrases.Add(term);
                 }
                 checkPhrases.Add(single);
-
-                List<string> checkPhrasesList = new List<string>();
-
-                foreach (var term in checkPhrases)
-                {
-                    checkPhrasesList.Add(term.Phrase);
-                }
 
                 checkedPhrases _checked = CheckPhrases(checkPhrases);
 
