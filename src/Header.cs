@@ -133,20 +133,20 @@ namespace Syrilia.PelteVio {
 			// The bar moves 20% of the remaining gap per frame and snaps to the target once a step
 			// passes it.
 			float max = (currentLife / (float)currentMaxLife);
-			bool started = false;
+			bool passed = false;
 
 			if (Image_Life.fillAmount < max) {
 				Image_Life.fillAmount += Mathf.Abs(max - Image_Life.fillAmount) * 0.2f;
 				if (Image_Life.fillAmount > max) {
-					started = true;
+					passed = true;
 				}
 			} else {
 				Image_Life.fillAmount -= Mathf.Abs(max - Image_Life.fillAmount) * 0.2f;
 				if (Image_Life.fillAmount < max) {
-					started = true;
+					passed = true;
 				}
 			}
-			if (started) {
+			if (passed) {
 				Image_Life.fillAmount = max;
 				lifeAnim = true;
 			}
